@@ -1,0 +1,14 @@
+using System.Windows.Forms;
+
+static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Must run before any form is created.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
