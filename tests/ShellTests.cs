@@ -12,8 +12,10 @@ public class ShellTests
 
     static T Field<T>(Form shell, string name) => (T)Shell.GetField(name, Private).GetValue(shell);
 
+    /// <summary>
     /// Without the WebView2 Runtime (as on Linux) Main shows the shell, offers the runtime's
     /// download page, and closes the shell when the user answers No.
+    /// </summary>
     [Fact]
     public void Start_WithoutRuntime_ShowsShellOffersRuntimeAndCloses()
     {
